@@ -399,6 +399,7 @@ namespace NivalisJump
             _justLanded = false;
             _groundedFrames = 0;
             _dipActive = false;
+            _bufferTimer = 0f;
         }
 
         private static bool JumpPressed()

@@ -17,7 +17,6 @@ internal static class Program
 {
     private static void Main(string[] args)
     {
-        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         bool settings = args.Contains("--settings");
         var plugins = IL2CPPChainloader.Instance.Plugins;
@@ -46,7 +45,7 @@ internal static class Program
         while ((line = Console.ReadLine()) != null)
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
-            int count = 1;
+            int count;
             if (words.Count > 0 && int.TryParse(words[0], out count)) words.RemoveAt(0);
             else count = 1;
             var held = new List<Key>();

@@ -12,7 +12,7 @@ namespace NivalisSettings
 
         public static ModRegistration Register(BasePlugin plugin, object options)
         {
-            var registration = new ModRegistration(plugin);
+            var registration = new ModRegistration();
             Registrations.Add(registration);
             return registration;
         }
@@ -20,12 +20,6 @@ namespace NivalisSettings
 
     public class ModRegistration
     {
-        internal ModRegistration(BasePlugin plugin)
-        {
-            Plugin = plugin;
-        }
-
-        public BasePlugin Plugin { get; }
         public List<KeyValuePair<ConfigEntryBase, string>> Labels { get; } = new List<KeyValuePair<ConfigEntryBase, string>>();
         public List<string> HiddenSections { get; } = new List<string>();
         public int? Order { get; set; }

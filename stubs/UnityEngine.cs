@@ -37,7 +37,7 @@ namespace UnityEngine
         {
             Vector3 d = target - current;
             float dist = d.magnitude;
-            return dist <= maxDistanceDelta || dist == 0f ? target : current + d / dist * maxDistanceDelta;
+            return dist <= maxDistanceDelta ? target : current + d / dist * maxDistanceDelta;
         }
     }
 

@@ -365,12 +365,12 @@ namespace NivalisJump
             if (expected > 0.0001f && actual < expected * 0.9f)
             {
                 _blocked = true;
-                Vector3 before2 = AirVelocity;
+                Vector3 velocityBefore = AirVelocity;
                 AirVelocity = actual > 0.0001f
                     ? moved.normalized * Mathf.Max(0f, Vector3.Dot(AirVelocity, moved.normalized))
                     : Vector3.zero;
                 if (Plugin.DebugLog.Value)
-                    Plugin.Logger.LogInfo($"Blocked: moved {actual:F3} of {expected:F3} m, speed {before2.magnitude:F2} -> {AirVelocity.magnitude:F2}");
+                    Plugin.Logger.LogInfo($"Blocked: moved {actual:F3} of {expected:F3} m, speed {velocityBefore.magnitude:F2} -> {AirVelocity.magnitude:F2}");
             }
         }
 

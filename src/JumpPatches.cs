@@ -18,9 +18,9 @@ namespace NivalisJump
         private static float _offset;
         private static float _groundY;
 
+        private static int _groundedFrames;
         // Last position we wrote: a large horizontal move away from it between frames means an
         // external system moved the player, and the jump state is reset.
-        private static int _groundedFrames;
         private static Vector3 _lastAppliedPos;
 
         private static float _bufferTimer;
